@@ -100,13 +100,16 @@ namespace Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProjec
 
         private void UpdateActiveProjectToTemplateProject()
         {
+            // Read before the key below is opened: a second handle on the same key, closed while
+            // the first is open, leaves the first unusable on some registry implementations.
+            var activeProjectRegistryKeyValue = ActiveProjectRegistryKeyValue;
             using (var lmKey = Microsoft.Win32.Registry.LocalMachine)
             using (var projectKey = lmKey.CreateSubKey(ProjectKey))
             {
                 // The current ActiveProject is saved as ExtensionProject before it is overwritten,
                 // so RunExtensionProject can switch back. Reversing these two writes would lose
                 // the customer's path.
-                projectKey.SetValue(ExtensionProjectRegistryKeyName, ActiveProjectRegistryKeyValue);
+                projectKey.SetValue(ExtensionProjectRegistryKeyName, activeProjectRegistryKeyValue);
 
                 // TemplateProjectExeFileName reads project.ini from the unpacked template, so
                 // UnzipProject must run first.
