@@ -1,17 +1,32 @@
 // The example program that does the hosts' part for each of the project's parts: it registers
 // the services a host would, creates the part's classes the way the host does, and calls them.
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition.Hosting;
+using System.Linq;
+using System.Reflection;
+using System.ServiceModel;
+using AutomationApiHost;
+using Core.Api.DataSource;
 using Core.Api.DI.PlatformFactory;
+using Core.Api.GlobalReference;
+using Core.Api.Platform;
+using Core.Api.RuntimeControl;
 using Core.Api.Service;
+using Core.Api.Tools;
 using Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProjectCF;
 using Neo.ApplicationFramework.Interfaces;
+using Valvilio.IXExtension.CloudConfigurationCF;
+using Valvilio.IXExtension.CloudConfigurationIde;
 
 namespace Host
 {
     public static class Program
     {
         private const string Usage =
-            "usage: Host swap template|extension [--simulation]";
+            "usage: Host swap template|extension [--simulation]\n" +
+            "       Host api PORT [NAME:TYPE:STATUS...]\n" +
+            "       Host extension TARGET";
 
         public static int Main(string[] args)
         {
@@ -20,6 +35,10 @@ namespace Host
             {
                 case "swap" when args.Length >= 2:
                     return Swap(args[1], Array.IndexOf(args, "--simulation") > 0);
+                case "api" when args.Length >= 2:
+                    return Api(int.Parse(args[1]), args.Skip(2));
+                case "extension" when args.Length == 2:
+                    return Extension((TargetPlatform)Enum.Parse(typeof(TargetPlatform), args[1], true));
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -46,6 +65,96 @@ namespace Host
             }
             return 0;
         }
+
+        /// <summary>
+        /// The IDE API host's part: the project's objects in the global reference service, and
+        /// each composed API provider's implementation hosted for its contract.
+        /// </summary>
+        private static int Api(int port, IEnumerable<string> dataSources)
+        {
+            var globalReferences = new GlobalReferenceService();
+            foreach (string[] parts in dataSources.Select(value => value.Split(':')))
+            {
+                var dataSource = new DataSourceValue(parts[0], Type.GetType("System." + parts[1], true), int.Parse(parts[2]));
+                globalReferences.Add(Tags.DataSources, dataSource);
+                globalReferences.Add(Tags.AllDataSources, dataSource);
+            }
+            var cloudConfiguration = new CloudConfiguration();
+            globalReferences.Add(Tags.CloudConfiguration, cloudConfiguration);
+            ServiceContainerCF.AddService<IGlobalReferenceService>(globalReferences);
+
+            List<ServiceHost> hosts = HostApi(ComposeExports<IApiProvider>(typeof(Tags).Assembly), port);
+            foreach (ServiceHost host in hosts)
+                Console.WriteLine(host.Description.Endpoints[0].Address);
+            Console.ReadLine();
+            Console.WriteLine("CloudConfiguration enabled: " + cloudConfiguration.Enabled);
+            hosts.ForEach(host => host.Close());
+            return 0;
+        }
+
+        /// <summary>
+        /// Hosts each provider's implementation on http://127.0.0.1:PORT/ with BasicHttpBinding,
+        /// at the contract's name.
+        /// </summary>
+        public static List<ServiceHost> HostApi(IEnumerable<IApiProvider> providers, int port)
+        {
+            var hosts = new List<ServiceHost>();
+            foreach (IApiProvider provider in providers)
+            {
+                var host = new ServiceHost(provider.ImplementaionType, new Uri($"http://127.0.0.1:{port}/"));
+                host.AddServiceEndpoint(provider.ContractType, new BasicHttpBinding(), provider.ContractType.Name);
+                host.Open();
+                hosts.Add(host);
+            }
+            return hosts;
+        }
+
+        /// <summary>
+        /// The IDE's and the runtime's part for the extension: its tools, inited and asked what a
+        /// build for the target needs, and the runtime tools its providers hand on.
+        /// </summary>
+        private static int Extension(TargetPlatform target)
+        {
+            Assembly assembly = typeof(Tags).Assembly;
+            foreach (Type type in LoadableTypes(assembly).Where(type => type.IsDefined(typeof(NeoToolAttribute))))
+            {
+                var tool = (IToolIde)Activator.CreateInstance(type);
+                tool.Initialized += (sender, e) => Console.WriteLine("tool " + tool.Name + " initialized");
+                tool.Init();
+                foreach (string file in tool.GetReferencedAssemblies(target))
+                    Console.WriteLine("  referenced assembly: " + file);
+                foreach (string file in tool.GetBuildFiles(string.Empty, string.Empty, target))
+                    Console.WriteLine("  build file: " + file);
+            }
+            foreach (IRuntimeToolProvider provider in ComposeExports<IRuntimeToolProvider>(assembly))
+                foreach (Type tool in provider.RuntimeTools)
+                    Console.WriteLine("runtime tool: " + tool.FullName);
+            return 0;
+        }
+
+        /// <summary>
+        /// The MEF exports of T in the assembly, as the hosts compose them.
+        /// </summary>
+        public static List<T> ComposeExports<T>(Assembly assembly)
+        {
+            var container = new CompositionContainer(new TypeCatalog(LoadableTypes(assembly)));
+            return container.GetExportedValues<T>().ToList();
+        }
+
+        /// <summary>
+        /// WPF types cannot load under Mono, so only the types that load are looked at.
+        /// </summary>
+        private static Type[] LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(type => type != null).ToArray();
+            }
+        }
     }
 
     /// <summary>
@@ -57,5 +166,24 @@ namespace Host
         {
             Console.WriteLine(text);
         }
+    }
+
+    /// <summary>
+    /// Stand-in for a data source of the project, with the status the runtime keeps for it.
+    /// </summary>
+    public sealed class DataSourceValue : IDataSourceValue
+    {
+        public DataSourceValue(string name, Type dataType, int status)
+        {
+            Name = name;
+            DataType = dataType;
+            Status = status;
+        }
+
+        public string Name { get; }
+
+        public Type DataType { get; }
+
+        public int Status { get; }
     }
 }
