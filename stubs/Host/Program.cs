@@ -16,6 +16,10 @@ using Core.Api.Service;
 using Core.Api.Tools;
 using Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProjectCF;
 using Neo.ApplicationFramework.Interfaces;
+using Neo.ApplicationFramework.Storage.Common;
+using Neo.ApplicationFramework.Storage.Query;
+using Neo.ApplicationFramework.Storage.Settings;
+using Neo.ApplicationFramework.Tools.Storage;
 using Valvilio.IXExtension.CloudConfigurationCF;
 using Valvilio.IXExtension.CloudConfigurationIde;
 
@@ -25,6 +29,7 @@ namespace Host
     {
         private const string Usage =
             "usage: Host swap template|extension [--simulation]\n" +
+            "       Host storage DIR NAME [VALUE...]\n" +
             "       Host api PORT [NAME:TYPE:STATUS...]\n" +
             "       Host extension TARGET";
 
@@ -35,6 +40,8 @@ namespace Host
             {
                 case "swap" when args.Length >= 2:
                     return Swap(args[1], Array.IndexOf(args, "--simulation") > 0);
+                case "storage" when args.Length >= 3:
+                    return Storage(args[1], args[2], args.Skip(3));
                 case "api" when args.Length >= 2:
                     return Api(int.Parse(args[1]), args.Skip(2));
                 case "extension" when args.Length == 2:
@@ -64,6 +71,53 @@ namespace Host
                 return 2;
             }
             return 0;
+        }
+
+        /// <summary>
+        /// The panel runtime's part for a storage: the project's storage settings as the
+        /// generated Globals sets them, the provider they name, and one storage of it.
+        /// </summary>
+        private static int Storage(string rootDirectory, string name, IEnumerable<string> values)
+        {
+            var settings = new LocallyHostedProjectStorageProviderSettings(
+                "SQLite Database",
+                new List<IStorageProviderSetting>
+                {
+                    new ProjectStorageProviderSetting("BackupAtStartup", false),
+                    new ProjectStorageProviderSetting("MaxSize", 0),
+                },
+                rootDirectory);
+            IStorageProvider provider = CreateStorageProvider(settings);
+            using (IStorage storage = provider.CreateStorage(name, settings))
+            {
+                storage.Open();
+                storage.Scheme.EnsureTable(new Note());
+                storage.Query.Insert(values.Select(text => (IStorableItem)new Note { Text = text, Time = DateTime.Now }).ToArray());
+                storage.Query.Select(
+                    reader =>
+                    {
+                        while (reader.Read())
+                            Console.WriteLine("{0}\t{1}\t{2:s}", reader["Id"], reader["Text"], reader["Time"]);
+                        return 0;
+                    },
+                    Note.Table, null, null, 0, new[] { new SortColumn("Id") });
+                Console.WriteLine("count: " + storage.Query.Count(Note.Table, null));
+                Console.WriteLine("verify: " + storage.Verify());
+                storage.Close();
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// The storage provider that the platform factory registers, when it is the one the
+        /// settings name.
+        /// </summary>
+        public static IStorageProvider CreateStorageProvider(LocallyHostedProjectStorageProviderSettings settings)
+        {
+            IStorageProvider provider = PlatformFactory.Create<ISQLiteStorageProvider>(typeof(ISQLiteStorageProvider).Assembly, false);
+            if (provider.DisplayName != settings.ProviderName)
+                throw new InvalidOperationException("No storage provider named " + settings.ProviderName);
+            return provider;
         }
 
         /// <summary>
@@ -166,6 +220,27 @@ namespace Host
         {
             Console.WriteLine(text);
         }
+    }
+
+    /// <summary>
+    /// A storable item of the host's: a numbered note with its time.
+    /// </summary>
+    public sealed class Note : IStorableItem
+    {
+        public const string Table = "Notes";
+
+        public string TableName => Table;
+
+        public object PrimaryKey => Id;
+
+        [StoragePersist(PrimaryKey = true, AutoIncrement = true)]
+        public long Id { get; set; }
+
+        [StoragePersist]
+        public string Text { get; set; }
+
+        [StoragePersist]
+        public DateTime Time { get; set; }
     }
 
     /// <summary>
