@@ -906,7 +906,7 @@ namespace Neo.ApplicationFramework.Storage.Providers.SQLiteDatabase
                 return dataType == typeof(long);
             }
 
-            return columnInfo.SqlColumnTypeName == DataTypeMapping(dataType);
+            return string.Equals(columnInfo.SqlColumnTypeName, DataTypeMapping(dataType), StringComparison.OrdinalIgnoreCase);
         }
 
         private void CreateTable(IStorableItem storableItem)
