@@ -1,5 +1,5 @@
 // Stand-in for the designer IDE's tool contracts (Core.Api.Tools, Core.Api.Service) and the panel
-// runtime's runtime tool contract (Core.Api.RuntimeControl).
+// runtime's tool manager and runtime tool contract (Core.Api.Tools, Core.Api.RuntimeControl).
 using System;
 using System.Collections.Generic;
 using Core.Api.Platform;
@@ -27,6 +27,13 @@ namespace Core.Api.Tools
         string[] GetBuildFiles(string sourcePath, string fileName, TargetPlatform buildTarget);
 
         event EventHandler<ToolEventArgs> Initialized;
+    }
+
+    /// <summary>
+    /// The engine's manager of the tools a project loads.
+    /// </summary>
+    public interface IToolManager
+    {
     }
 
     /// <summary>
