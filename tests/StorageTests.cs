@@ -106,7 +106,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FullDiskRaisesErrorAndTheNextGoodWriteRestoresIt()
+        public void FullDiskAndMaxSizeRaiseErrorAndTheNextGoodWriteRestoresIt()
         {
             using (var temp = new TempStorage())
             {
@@ -125,6 +125,16 @@ namespace Tests
                 temp.Query.SelectQuery(TempStorage.ReadRows, "PRAGMA max_page_count = 100000");
                 temp.Query.Insert(Readings("b"));
                 Assert.Equal(new[] { "error", "restored" }, events);
+            }
+
+            using (var temp = new TempStorage(new ProjectStorageProviderSetting("MaxSize", 1), new ProjectStorageProviderSetting("CheckMaxSize", true)))
+            {
+                var errors = 0;
+                temp.Life.Error += (sender, e) => errors++;
+                temp.Query.SelectQuery(TempStorage.ReadRows, "CREATE TABLE Big AS SELECT randomblob(1500000) AS Data");
+
+                temp.Query.Insert(Readings("a"));
+                Assert.Equal(1, errors);
             }
         }
 
