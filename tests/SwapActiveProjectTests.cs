@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Resources;
 using Core.Api.DI.PlatformFactory;
 using Core.Api.Service;
@@ -17,7 +18,13 @@ namespace Tests
     /// </summary>
     public sealed class SwapActiveProjectTests : IDisposable, IMessageBoxServiceCF
     {
-        private const string ProjectKey = @"SOFTWARE\Beijers\Project";
+        /// <summary>
+        /// The registry key that the service's ProjectKey constant names.
+        /// </summary>
+        private static readonly string ProjectKey = (string)typeof(IIntegratorSwapActiveProjectActions).Assembly
+            .GetType("Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProject.IntegratorSwapActiveProjectService")
+            .GetField("ProjectKey", BindingFlags.NonPublic | BindingFlags.Static)
+            .GetValue(null);
         private readonly List<string> m_Messages = new List<string>();
         private readonly string m_Folder = Path.Combine(Path.GetTempPath(), "swap-" + Guid.NewGuid().ToString("N"));
         private readonly string m_ActiveExe;
