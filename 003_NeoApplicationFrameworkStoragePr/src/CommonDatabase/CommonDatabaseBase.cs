@@ -274,7 +274,7 @@ namespace Neo.ApplicationFramework.Storage.Providers.CommonDatabase
         /// </summary>
         protected long GetTotalStorageSize()
         {
-            return DatabaseFilePaths.Where(File.Exists).Sum(path => new FileInfo(path).Length);
+            return DatabaseFilePaths.Where(File.Exists).Sum(path => FileHelper.GetFileSize(path));
         }
 
         /// <summary>
