@@ -118,14 +118,17 @@ namespace Tests
             Assert.Empty(tool.GetReferencedAssemblies(TargetPlatform.Pc));
 
             string folder = Path.GetDirectoryName(typeof(CloudConfiguration).Assembly.Location);
-            Assert.Equal(new[] { Path.Combine(folder, "CF 5.9") }, tool.GetBuildFiles("src", "project", TargetPlatform.Pc));
+            string buildFolder = Assert.Single(tool.GetBuildFiles("src", "project", TargetPlatform.Pc));
+            Assert.Equal(Path.Combine(folder, "CF 5.9"), buildFolder);
+            Assert.True(File.Exists(Path.Combine(buildFolder, Path.GetFileName(typeof(TelemetrySenderTool).Assembly.Location))), buildFolder);
         }
 
         [Fact]
         public void DesignerTakesOnlyCloudConfiguration()
         {
-            IRootDesigner designer = new ConfigurationDesigner();
             var cloudConfiguration = new CloudConfiguration();
+            var designer = Assert.IsType<ConfigurationDesigner>(
+                TypeDescriptor.CreateDesigner(cloudConfiguration, typeof(IRootDesigner))) as IRootDesigner;
 
             designer.Initialize(cloudConfiguration);
 

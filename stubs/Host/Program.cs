@@ -2,6 +2,8 @@
 // the services a host would, creates the part's classes the way the host does, and calls them.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.ComponentModel.Design;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
 using System.Reflection;
@@ -44,8 +46,8 @@ namespace Host
                     return Storage(args[1], args[2], args.Skip(3));
                 case "api" when args.Length >= 2:
                     return Api(int.Parse(args[1]), args.Skip(2));
-                case "extension" when args.Length == 2:
-                    return Extension((TargetPlatform)Enum.Parse(typeof(TargetPlatform), args[1], true));
+                case "extension" when args.Length == 2 && Enum.TryParse(args[1], true, out TargetPlatform target):
+                    return Extension(target);
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -165,7 +167,8 @@ namespace Host
 
         /// <summary>
         /// The IDE's and the runtime's part for the extension: its tools, inited and asked what a
-        /// build for the target needs, and the runtime tools its providers hand on.
+        /// build for the target needs, the root designer of its component, and the runtime tools
+        /// its providers hand on.
         /// </summary>
         private static int Extension(TargetPlatform target)
         {
@@ -180,6 +183,10 @@ namespace Host
                 foreach (string file in tool.GetBuildFiles(string.Empty, string.Empty, target))
                     Console.WriteLine("  build file: " + file);
             }
+            var cloudConfiguration = new CloudConfiguration();
+            IDesigner designer = TypeDescriptor.CreateDesigner(cloudConfiguration, typeof(IRootDesigner));
+            designer.Initialize(cloudConfiguration);
+            Console.WriteLine("root designer: " + designer.GetType().Name);
             foreach (IRuntimeToolProvider provider in ComposeExports<IRuntimeToolProvider>(assembly))
                 foreach (Type tool in provider.RuntimeTools)
                     Console.WriteLine("runtime tool: " + tool.FullName);
