@@ -127,8 +127,8 @@ namespace Tests
         public void DesignerTakesOnlyCloudConfiguration()
         {
             var cloudConfiguration = new CloudConfiguration();
-            var designer = Assert.IsType<ConfigurationDesigner>(
-                TypeDescriptor.CreateDesigner(cloudConfiguration, typeof(IRootDesigner))) as IRootDesigner;
+            IRootDesigner designer = Assert.IsType<ConfigurationDesigner>(
+                TypeDescriptor.CreateDesigner(cloudConfiguration, typeof(IRootDesigner)));
 
             designer.Initialize(cloudConfiguration);
 
