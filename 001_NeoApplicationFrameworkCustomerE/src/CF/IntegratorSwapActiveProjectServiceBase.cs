@@ -12,6 +12,7 @@ namespace Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProjec
     public abstract class IntegratorSwapActiveProjectServiceBase
     {
         private static readonly ILog s_Log = LogManager.GetLogger(typeof(IntegratorSwapActiveProjectServiceBase));
+        private volatile Form m_OpenNotification;
 
         /// <summary>
         /// Runs the action on a worker thread and blocks the calling thread until it has ended,
@@ -43,31 +44,48 @@ namespace Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProjec
         }
 
         /// <summary>
-        /// Shows a topmost notice with the text on a UI thread of its own, so that any thread may
-        /// call it, and returns it once it is shown.
+        /// Shows a topmost notice with the text and returns it once it is shown. Any thread may
+        /// call it: while a notice is open, the new one is shown on that notice's UI thread;
+        /// otherwise it gets a UI thread of its own. No two notices run on two UI threads.
         /// </summary>
         protected Form ShowNotification(string text)
         {
+            Form open = m_OpenNotification;
+            if (open != null && !open.IsDisposed)
+                return (Form)open.Invoke(new Func<Form>(() =>
+                {
+                    Form shownOnOpen = CreateNotification(text);
+                    shownOnOpen.Show();
+                    return shownOnOpen;
+                }));
+
             var shown = new ManualResetEvent(false);
             Form notification = null;
             var uiThread = new Thread(() =>
             {
-                notification = new Form
-                {
-                    Text = text,
-                    TopMost = true,
-                    ShowInTaskbar = false,
-                    FormBorderStyle = FormBorderStyle.FixedToolWindow,
-                    StartPosition = FormStartPosition.CenterScreen,
-                    ClientSize = new Size(400, 80)
-                };
-                notification.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
+                notification = CreateNotification(text);
                 notification.Shown += (sender, e) => shown.Set();
                 Application.Run(notification);
             }) { IsBackground = true };
             uiThread.SetApartmentState(ApartmentState.STA);
             uiThread.Start();
             shown.WaitOne();
+            m_OpenNotification = notification;
+            return notification;
+        }
+
+        private static Form CreateNotification(string text)
+        {
+            var notification = new Form
+            {
+                Text = text,
+                TopMost = true,
+                ShowInTaskbar = false,
+                FormBorderStyle = FormBorderStyle.FixedToolWindow,
+                StartPosition = FormStartPosition.CenterScreen,
+                ClientSize = new Size(400, 80)
+            };
+            notification.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
             return notification;
         }
 
