@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -263,6 +264,7 @@ namespace Tests
                 temp.Query.Delete("Readings", new WhereExpression("Value", WhereOperator.GreaterThan, 3.0), 1, new[] { new SortColumn("Id", ListSortDirection.Descending) });
                 Assert.Equal(new[] { "4", "5" }, temp.Rows("Readings", columns: new[] { "Id" }, sort: new SortColumn("Id")));
 
+                Assert.Equal(VerificationResult.Ok, temp.Life.Verify());
                 temp.Query.Delete("Readings", new WhereExpression("Name", WhereOperator.Equal, "d"), 0, null);
                 Assert.Equal(new[] { "5" }, temp.Rows("Readings", columns: new[] { "Id" }));
                 Assert.Throws<ArgumentOutOfRangeException>(() => temp.Query.Delete("Readings", null, -1, null));
@@ -291,6 +293,13 @@ namespace Tests
                     new Overwrite(new Setpoint { Key = "n", Value = 40 }, "missing", true)
                 });
                 Assert.Equal(new[] { "a|10", "b|20", "n|40", "z|30" }, temp.Rows("Setpoints", sort: new SortColumn("Key")));
+
+                temp.Query.Insert(Enumerable.Range(0, 1000).Select(i => new Setpoint { Key = "k" + i, Value = i }).ToArray());
+                var watch = Stopwatch.StartNew();
+                temp.Query.Replace(Enumerable.Range(0, 1000).Select(i => new Overwrite(new Setpoint { Key = "m" + i, Value = i }, "k" + i, true)).ToArray());
+                Assert.InRange(watch.Elapsed.TotalSeconds, 0, 5);
+                Assert.Equal(0, temp.Query.Count("Setpoints", new WhereExpression("Key", WhereOperator.Like, "k%")));
+                Assert.Equal(new[] { "m999|999" }, temp.Rows("Setpoints", new WhereExpression("Value", WhereOperator.Equal, 999)));
             }
         }
 
@@ -342,6 +351,7 @@ namespace Tests
                 adapter.Fill(table);
                 Assert.Equal(2, table.Rows.Count);
 
+                Assert.Equal(VerificationResult.Ok, target.Life.Verify());
                 targetLegacy.ClearTable("Readings");
                 Assert.False(target.Query.Any("Readings"));
                 target.Query.Insert(Readings("c"));

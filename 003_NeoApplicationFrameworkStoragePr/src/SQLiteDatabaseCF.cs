@@ -1389,6 +1389,8 @@ namespace Neo.ApplicationFramework.Storage.Providers.SQLiteDatabase
 
             lock (DatabaseAccessLock)
             {
+                OpenDatabaseConnection();
+
                 using (var command = (SQLiteCommand)CreateCommand())
                 {
                     // The 120 is only an initial buffer size. It is not a limit on the length of
@@ -1598,8 +1600,18 @@ namespace Neo.ApplicationFramework.Storage.Providers.SQLiteDatabase
             // For a primary-key overwrite the parameters bound so far are followed by the old key
             // and by a second copy of every value. For example, three values p0..p2 become p0, p1,
             // p2, oldPrimaryKey, p3, p4, p5. The UPDATE binds the first three values and the old
-            // key, and the INSERT binds the last three.
-            if (overwritePrimaryKey)
+            // key, and the INSERT binds the last three. Once an earlier item of the group has
+            // added them, a later item only sets their values.
+            if (overwritePrimaryKey && command.Parameters.Count > index)
+            {
+                command.Parameters[index].Value = key;
+
+                for (var i = 0; i < index; i++)
+                {
+                    command.Parameters[index + 1 + i].Value = command.Parameters[i].Value;
+                }
+            }
+            else if (overwritePrimaryKey)
             {
                 var parameters = new SQLiteParameter[command.Parameters.Count + 1];
                 parameters[0] = new SQLiteParameter("oldPrimaryKey", key);
@@ -1997,6 +2009,8 @@ namespace Neo.ApplicationFramework.Storage.Providers.SQLiteDatabase
 
             lock (DatabaseAccessLock)
             {
+                OpenDatabaseConnection();
+
                 using (var command = CreateCommand())
                 {
                     try
