@@ -77,13 +77,15 @@ namespace Tests
         }
 
         [Fact]
-        public void ExtensionProjectWithArchiveInActiveFolderShowsAlreadyRunning()
+        public void ExtensionProjectNeverStoredOrWithArchiveInActiveFolderShowsAlreadyRunning()
         {
+            var actions = Create(false);
+            actions.RunExtensionProject();
             File.WriteAllText(Path.Combine(m_Folder, "tem_TemplateProject.zip"), string.Empty);
 
-            Create(false).RunExtensionProject();
+            actions.RunExtensionProject();
 
-            Assert.Equal(new[] { Text("ExtensionProjectAlreadyRunning") }, m_Messages);
+            Assert.Equal(new[] { Text("ExtensionProjectAlreadyRunning"), Text("ExtensionProjectAlreadyRunning") }, m_Messages);
             AssertRegistryUnchanged();
         }
 

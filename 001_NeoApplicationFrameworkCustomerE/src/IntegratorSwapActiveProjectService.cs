@@ -89,8 +89,9 @@ namespace Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProjec
         private bool PreconditionsSetForRunExtensionProject()
         {
             // The inverse check: if the archive is in the active folder, the extension project is
-            // the one running.
-            if (!File.Exists(Path.Combine(ActiveProjectPath, $"tem_{TemplateProjectFolderName}.zip")))
+            // the one running. So is it when no ExtensionProject was stored, because then the
+            // template was never started in its place.
+            if (!File.Exists(Path.Combine(ActiveProjectPath, $"tem_{TemplateProjectFolderName}.zip")) && ExtensionProjectRegistryKeyValue != null)
             {
                 return true;
             }
@@ -125,8 +126,7 @@ namespace Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProjec
             using (var lmKey = Microsoft.Win32.Registry.LocalMachine)
             using (var projectKey = lmKey.CreateSubKey(ProjectKey))
             {
-                // Null if ExtensionProject was never written; that null is then stored and started
-                // as is.
+                // Set: PreconditionsSetForRunExtensionProject lets no unset ExtensionProject through.
                 var extensionProjectExePath = projectKey.GetValue(ExtensionProjectRegistryKeyName) as string;
 
                 projectKey.SetValue(ActiveProjectRegistryKeyName, extensionProjectExePath);
@@ -189,6 +189,19 @@ namespace Neo.ApplicationFramework.CustomerExtensions.IntegratorSwapActiveProjec
                     // Not cached, unlike ActiveProjectPath, so it returns the value stored at that
                     // moment. Empty if ActiveProject is unset.
                     return projectKey.GetValue(ActiveProjectRegistryKeyName, string.Empty).ToString();
+                }
+            }
+        }
+
+        private string ExtensionProjectRegistryKeyValue
+        {
+            get
+            {
+                using (var lmKey = Microsoft.Win32.Registry.LocalMachine)
+                using (var projectKey = lmKey.CreateSubKey(ProjectKey))
+                {
+                    // Null if ExtensionProject was never written.
+                    return projectKey.GetValue(ExtensionProjectRegistryKeyName) as string;
                 }
             }
         }
