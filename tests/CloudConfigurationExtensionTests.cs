@@ -66,11 +66,10 @@ namespace Tests
                 new DataSourceValue("C", typeof(string), 0), new DataSourceValue("D", typeof(bool), 0)
             })
                 globalReferences.Add(Tags.AllDataSources, dataSource);
-            globalReferences.Add(Tags.DataSources, new DataSourceValue("A", typeof(int), 0));
 
             WithApi(globalReferences, api =>
             {
-                Assert.Equal(1, api.GetNumberOfDataSources());
+                Assert.Equal(4, api.GetNumberOfDataSources());
                 Assert.Equal(new[] { "A:Int32" }, api.GetDataSources(0, 2).Select(d => d.Name + ":" + d.DataType));
                 Assert.Equal(new[] { "C:String", "D:Boolean" }, api.GetDataSources(1, 2).Select(d => d.Name + ":" + d.DataType));
                 Assert.Empty(api.GetDataSources(2, 2));

@@ -5,8 +5,6 @@ namespace Valvilio.IXExtension.CloudConfigurationIde
     /// </summary>
     public static class Tags
     {
-        public const string DataSources = "DataSources";
-
         public const string AllDataSources = "AllDataSources";
 
         public const string CloudConfiguration = "CloudConfiguration";

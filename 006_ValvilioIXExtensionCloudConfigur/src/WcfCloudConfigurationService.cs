@@ -39,11 +39,11 @@ namespace Valvilio.IXExtension.CloudConfigurationIde
 
         public int GetNumberOfDataSources()
         {
-            // Counts entries under Tags.DataSources, while paging reads Tags.AllDataSources and
-            // drops non-zero status, so this count need not match the paged total.
+            // Counts the entries that GetDataSources pages over, before it drops non-zero status,
+            // so a caller that sizes its batches from this count asks for every page.
             var globalReferenceService = m_globalReferenceServiceLazy.Value;
 
-            IDataSourceValue[] values = globalReferenceService.GetObjects<IDataSourceValue>(Tags.DataSources, true);
+            IDataSourceValue[] values = globalReferenceService.GetObjects<IDataSourceValue>(Tags.AllDataSources, true);
             return values.Length;
         }
 

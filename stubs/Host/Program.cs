@@ -132,7 +132,6 @@ namespace Host
             foreach (string[] parts in dataSources.Select(value => value.Split(':')))
             {
                 var dataSource = new DataSourceValue(parts[0], Type.GetType("System." + parts[1], true), int.Parse(parts[2]));
-                globalReferences.Add(Tags.DataSources, dataSource);
                 globalReferences.Add(Tags.AllDataSources, dataSource);
             }
             var cloudConfiguration = new CloudConfiguration();
