@@ -110,9 +110,7 @@ namespace Valvilio.IXExtension.CloudConfigurationIde
             // directory is null the result is just the relative "CF 5.9".
             var runtimeToolsPath = Path.Combine(assemblyPath ?? string.Empty, "CF 5.9");
 
-            var buildFiles = new string[1];
-            buildFiles[0] = runtimeToolsPath;
-            return buildFiles;
+            return new[] { runtimeToolsPath };
         }
 
         public string[] GetBuildDirectories(string sourcePath, string fileName, TargetPlatform buildTarget)

@@ -57,23 +57,23 @@ namespace Valvilio.IXExtension.CloudConfigurationIde
             {
                 IGlobalReferenceService globalReferenceService = m_globalReferenceServiceLazy.Value;
 
-                IDataSourceValue[] agents = globalReferenceService.GetObjects<IDataSourceValue>(Tags.AllDataSources, true).Skip<IDataSourceValue>(pageNo * resultsPerPage).Take<IDataSourceValue>(resultsPerPage).ToArray();
+                IDataSourceValue[] dataSourceValues = globalReferenceService.GetObjects<IDataSourceValue>(Tags.AllDataSources, true).Skip(pageNo * resultsPerPage).Take(resultsPerPage).ToArray();
                 var dataSources = new List<DataSourceDto>();
-                foreach (var agent in agents)
+                foreach (var dataSourceValue in dataSourceValues)
                 {
                     // Status is read by reflection because IDataSourceValue does not expose it;
                     // SingleOrDefault throws if a type has more than one public property named
                     // Status, and that throw reaches the outer catch.
-                    var statusProperty = agent.GetType().GetProperties().SingleOrDefault(p => p.Name == "Status");
+                    var statusProperty = dataSourceValue.GetType().GetProperties().SingleOrDefault(p => p.Name == "Status");
 
                     try
                     {
                         // Only a status of exactly 0 is listed; a missing or null status counts as
                         // -1 and the entry is left out, and a value that cannot convert is
                         // swallowed.
-                        if (statusProperty != null && Convert.ToInt32(statusProperty.GetValue(agent) ?? -1) == 0)
+                        if (statusProperty != null && Convert.ToInt32(statusProperty.GetValue(dataSourceValue) ?? -1) == 0)
                         {
-                            dataSources.Add(new DataSourceDto(agent.Name, agent.DataType.Name));
+                            dataSources.Add(new DataSourceDto(dataSourceValue.Name, dataSourceValue.DataType.Name));
                         }
                     }
                     catch
