@@ -2614,10 +2614,9 @@ namespace Neo.ApplicationFramework.Storage.Providers.SQLiteDatabase
                               ? string.Format(CultureInfo.InvariantCulture, "CommandText: {0} {1}", command.CommandText, ex.Message)
                               : ex.Message;
 
-            // 13 is SQLITE_FULL
             var sqliteException = ex as SQLiteException;
-            // Error code 13 sets OutOfDiskSpace. Successful writes elsewhere reset it to false.
-            if (sqliteException != null && sqliteException.ErrorCode == 13)
+            // SQLITE_FULL sets OutOfDiskSpace. Successful writes elsewhere reset it to false.
+            if (sqliteException != null && sqliteException.ResultCode == SQLiteErrorCode.Full)
             {
                 OutOfDiskSpace = true;
             }
