@@ -1338,7 +1338,7 @@ namespace Neo.ApplicationFramework.Storage.Providers.SQLiteDatabase
             var storableItemGroups = DivideStorableItemsIntoSubEnumerablesOnTableName(storableItems);
             foreach (var storableItemGroup in storableItemGroups)
             {
-                Delete<object>(storableItemGroup[0].TableName, storableItemGroup.Select(si => (object)si.PrimaryKey).ToArray());
+                Delete<object>(storableItemGroup[0].TableName, storableItemGroup.Select(si => si.PrimaryKey).ToArray());
             }
         }
 
@@ -1774,7 +1774,7 @@ namespace Neo.ApplicationFramework.Storage.Providers.SQLiteDatabase
             {
                 // Null or empty names would produce "[]", so they are rejected. A "]" would break
                 // the bracket quoting.
-                if (columns.Contains((string)null) || columns.Contains(string.Empty))
+                if (columns.Contains(null) || columns.Contains(string.Empty))
                 {
                     throw new ArgumentException("Empty column name.", "columns");
                 }
